@@ -1,0 +1,13 @@
+namespace b
+{
+
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+    [NativeCppClass]
+    [StructLayout(LayoutKind.Sequential, Size = 8)]
+    internal struct LanguageSupport
+    {
+        private long data;
+    }
+}

@@ -1,0 +1,13 @@
+namespace Talnotro.AudioVideo
+{
+
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+
+    [NativeCppClass]
+    [StructLayout(LayoutKind.Sequential, Size = 64)]
+    internal struct SoundBaseRecorderPrivate
+    {
+        private long data;
+    }
+}

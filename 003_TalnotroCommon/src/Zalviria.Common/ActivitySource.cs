@@ -1,0 +1,9 @@
+namespace Talnotro.Common
+{
+	public enum ActivitySource
+	{
+		User = 1,
+		Remote = 2,
+		System = 3
+	}
+}
