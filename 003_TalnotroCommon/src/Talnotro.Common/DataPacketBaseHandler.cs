@@ -35,7 +35,7 @@ namespace Talnotro.Common
                         Log.Write(Severity.Information, "Transmission started: {0}.", transmissionGuid);
                         return true;
                     }
-                    else if (response.Type == PacketType.Error)
+                    else if (response.Type == PacketType.LoginError)
                         Log.Write(Severity.Warning, "Transmission error: {0}.", response.Headers.ErrorCode);
                     else
                         Log.Write(Severity.Warning, "Invalid login response packet type: {0}.", response.Type);
@@ -53,7 +53,7 @@ namespace Talnotro.Common
             isClosing = true;
             if (!readyCondition.State)
             {
-                var task = readyCondition.WhenTrue();
+                var task = readyCondition.WhenTrue(System.Threading.CancellationToken.None);
                 var delayTask = Task.Delay(TimeSpan.FromSeconds(3));
                 if ((await Task.WhenAny(task, delayTask)) == delayTask && handler != null)
                 {

@@ -33,7 +33,7 @@ namespace Talnotro.Common
 
                         return DataPacket.FromPacket(packet);
                     }
-                    else if (packet.Type == PacketType.Error)
+                    else if (packet.Type == PacketType.LoginError)
                     {
                         handler.Close();
                     }

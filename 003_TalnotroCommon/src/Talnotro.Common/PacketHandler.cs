@@ -159,7 +159,7 @@ namespace Talnotro.Common {
       } catch(Exception ex) {
         Log.Write(ex);
         if(lastPacketType != null) {
-          Log.Write(Severity.Info, "Last packet received: {0} - headers: {1}, data: {2}", lastPacketType.Value, lastHeadersLength, lastDataLength);
+          Log.Write(Severity.Information, "Last packet received: {0} - headers: {1}, data: {2}", lastPacketType.Value, lastHeadersLength, lastDataLength);
         }
         Close();
         return null;
@@ -179,7 +179,7 @@ namespace Talnotro.Common {
           if(loginResponsePacket.Type == PacketType.LoginAccepted) {
             roleId = loginResponsePacket.Headers.RoleId.Value;
 
-            Log.Write(Severity.Info, "Connected to proxy.");
+            Log.Write(Severity.Information, "Connected to proxy.");
             return true;
           } else if(loginResponsePacket.Type == PacketType.LoginError) {
             errorCode = loginResponsePacket.Headers.ErrorCode.Value;

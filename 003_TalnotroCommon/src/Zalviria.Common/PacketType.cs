@@ -9,6 +9,8 @@ namespace Talnotro.Common
 		Close = 3,
 		Ping = 4,
 		Pong = 5,
+		LoginError = 6,
+		Closed = 7,
 
 		// conference packets
 		StartConference = 20,

@@ -1,0 +1,11 @@
+namespace Bribelia.Common
+{
+	// Severity of a log message.
+	public enum Severity
+	{
+		Information,
+		Warning,
+		Error,
+		Critical
+	}
+}
