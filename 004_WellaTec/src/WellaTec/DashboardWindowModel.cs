@@ -666,7 +666,7 @@ foreach (PlaylistItem item in model.PlaylistItems)
  
  private bool CanManipulateMovie()
  {
- return this.selectedItemToPlay != null && this.selectedItemToPlay.Type == FileType.Video;
+ return this.selectedItemToPlay != null && this.selectedItemToPlay.Type == FileType.Movie;
  }
  
  private void OnPauseMovieCommand(double position)

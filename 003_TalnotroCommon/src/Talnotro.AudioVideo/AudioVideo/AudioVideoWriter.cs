@@ -194,6 +194,8 @@ namespace Talnotro.Common
                 frameHeader[6] = (byte)((frame[6] & 31) | ((this.videoFrameNumber & 7) << 5));
                 await this.videoStream.WriteAsync(frameHeader, 0, frameHeader.Length);
                 await this.videoStream.WriteAsync(frame, frameHeader.Length, frame.Length - frameHeader.Length);
+                this.videoTime += this.videoFrameDuration;
+                this.videoFrameNumber++;
             }
         }
     }

@@ -20,6 +20,13 @@ namespace WellaTec
             viewModel.CloseEvent += new EventHandler(OnCloseEvent);
             viewModel.CloseChildWindows += new EventHandler(OnCloseChildWindows);
             viewModel.IncomingConference += new EventHandler<ConfirmationNeededEventArgs>(OnIncomingConference);
+            viewModel.StatusChanged += OnStatusChanged;
+        }
+
+        private void OnStatusChanged(object sender, Bribelia.Common.StatusChangedEventArgs e)
+        {
+            informationView.StatusText = e.Status.ToString();
+            informationView.ReasonText = e.Reason;
         }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)

@@ -254,7 +254,7 @@ namespace WellaTec {
             base.OnDeviceSettingsInitialized();
             
             this.fileManager = new FileManager(this.commandManager);
-            this.fileManager.DownloadMode = DownloadMode.Thumbnails;
+            this.fileManager.DownloadMode = DownloadMode.ThumbnailsAndFiles;
             this.fileManager.FileDownloaded += this.OnFileDownloaded;
             this.fileManager.ThumbnailDownloaded += this.OnThumbnailDownloaded;
 
@@ -275,7 +275,7 @@ namespace WellaTec {
             desktopSenderParameters.CbrKbps = DeviceSettings.Instance.DesktopVideoCbrKbps;
             desktopSenderParameters.TargetWidth = DeviceSettings.Instance.DesktopWidth;
             desktopSenderParameters.TargetHeight = DeviceSettings.Instance.DesktopHeight;
-            this.desktopSender = new AudioVideoTransmissionSender(TransmissionType.Desktop, desktopSenderFactory, desktopSenderParameters);
+            this.desktopSender = new AudioVideoTransmissionSender(TransmissionType.DesktopScreen, desktopSenderFactory, desktopSenderParameters);
             this.desktopSender.IsPreviewEnabled = false;
             this.desktopSender.TransmissionStarted += this.OnScreenSharingStarted;
             this.desktopSender.TransmissionFinished += this.OnScreenSharingFinished;
@@ -299,7 +299,7 @@ namespace WellaTec {
             this.conferenceReceiver = new AudioVideoTransmissionReceiver(TransmissionType.Conference, receiverFactory);
             this.conferenceReceiver.TransmissionStarted += this.OnConferenceTransmissionStarted;
             this.conferenceReceiver.TransmissionFinished += this.OnConferenceTransmissionFinished;
-            this.desktopReceiver = new AudioVideoTransmissionReceiver(TransmissionType.Desktop, receiverFactory);
+            this.desktopReceiver = new AudioVideoTransmissionReceiver(TransmissionType.DesktopScreen, receiverFactory);
             this.desktopReceiver.TransmissionStarted += this.OnDesktopTransmissionStarted;
             this.desktopReceiver.TransmissionFinished += this.OnDesktopTransmissionFinished;
             this.photoPreviewReceiver = new AudioVideoTransmissionReceiver(TransmissionType.PhotoPreview, receiverFactory);
@@ -409,18 +409,18 @@ namespace WellaTec {
                         }
                     }
                     break;
-                case ControlCommand.StartPrintingTransmission:
+                case ControlCommand.EnablePrinter:
                     if (!this.printerSender.IsActive) {
                         this.printerSender.Startup(this.touchRoleId);
                     }
                     break;
-                case ControlCommand.ConfigureEchoCancellation:
+                case ControlCommand.SetEchoCancellation:
                     this.echoCancellation.ReceiverThreshold = e.Packet.Headers.EchoCancellationParameters.ReceiverThreshold;
                     this.echoCancellation.MuteVolume = e.Packet.Headers.EchoCancellationParameters.MuteVolume;
                     this.echoCancellation.MuteDelay = e.Packet.Headers.EchoCancellationParameters.MuteDelay;
                     this.echoCancellation.UnmuteDelay = e.Packet.Headers.EchoCancellationParameters.UnmuteDelay;
                     break;
-                case ControlCommand.ChangeInformation:
+                case ControlCommand.ShowInformation:
                     this.information = e.Packet.Headers.Caption;
                     if (this.InformationChanged != null) {
                         this.InformationChanged(this, new InformationChangedEventArgs(this.information));
@@ -541,7 +541,7 @@ namespace WellaTec {
         private void SendSetCaption(string caption) {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.clientRoleId;
-            packet.Headers.ControlCommand = ControlCommand.ChangeCaption;
+            packet.Headers.ControlCommand = ControlCommand.SetCaption;
             packet.Headers.Caption = caption;
 
             this.conferenceManager.SendPacket(packet);
@@ -550,7 +550,7 @@ namespace WellaTec {
         private void SendPlayFile(int fileId, double volume) {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.clientRoleId;
-            packet.Headers.ControlCommand = ControlCommand.StartPlayerTransmission;
+            packet.Headers.ControlCommand = ControlCommand.PlayFile;
             packet.Headers.FileId = fileId;
             packet.Headers.Volume = volume;
 
@@ -603,7 +603,7 @@ namespace WellaTec {
         private void SendStartScreenPreview() {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.touchRoleId;
-            packet.Headers.ControlCommand = ControlCommand.StartDesktopTransmission;
+            packet.Headers.ControlCommand = ControlCommand.StartScreenPreview;
 
             this.conferenceManager.SendPacket(packet);
         }
@@ -611,7 +611,7 @@ namespace WellaTec {
         private void SendEndScreenPreview() {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.touchRoleId;
-            packet.Headers.ControlCommand = ControlCommand.EndDesktopTransmission;
+            packet.Headers.ControlCommand = ControlCommand.EndScreenPreview;
 
             this.conferenceManager.SendPacket(packet);
         }
@@ -619,7 +619,7 @@ namespace WellaTec {
         private void SendStartPhotoPreview() {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.touchRoleId;
-            packet.Headers.ControlCommand = ControlCommand.StartPhotoTransmission;
+            packet.Headers.ControlCommand = ControlCommand.StartPhotoPreview;
 
             this.conferenceManager.SendPacket(packet);
         }
@@ -627,7 +627,7 @@ namespace WellaTec {
         private void SendEndPhotoPreview() {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.touchRoleId;
-            packet.Headers.ControlCommand = ControlCommand.EndPhotoTransmission;
+            packet.Headers.ControlCommand = ControlCommand.EndPhotoPreview;
 
             this.conferenceManager.SendPacket(packet);
         }
@@ -643,7 +643,7 @@ namespace WellaTec {
         private void SendResumePhotoPreview() {
             var packet = new Packet(PacketType.Control);
             packet.Headers.ReceiverRoleId = this.touchRoleId;
-            packet.Headers.ControlCommand = ControlCommand.ResumePhotoTransmission;
+            packet.Headers.ControlCommand = ControlCommand.ResumePhotoPreview;
 
             this.conferenceManager.SendPacket(packet);
         }
