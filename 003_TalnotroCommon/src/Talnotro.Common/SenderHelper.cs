@@ -36,12 +36,14 @@ namespace Talnotro.Common
             while (true)
             {
                 await changedCondition.WhenTrue(cancellationToken);
+                // Leave the caller of Start or Stop before waiting again.
+                await Task.Yield();
                 changedCondition.State = false;
-                if (isStarted)
+                if (isStarted && !sender.IsActive)
                 {
                     sender.Startup(ReceiverRoleId);
                 }
-                else
+                else if (!isStarted && sender.IsActive)
                 {
                     await sender.ShutdownAsync();
                 }
