@@ -11,13 +11,11 @@ namespace Talnotro.AudioVideo
         private const int FrameLength = SoundDevice.BytesPerSecond / 10;
 
         private readonly object lockObject = new object();
-        private readonly SoundDevice device;
         private Timer timer;
         private IntPtr buffer;
 
         protected SoundBasePlayer(SoundDevice device)
         {
-            this.device = device;
         }
 
         public void Start()

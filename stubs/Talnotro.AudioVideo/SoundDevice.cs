@@ -9,8 +9,6 @@ namespace Talnotro.AudioVideo
         public const int SampleRate = 22050;
         public const int BytesPerSecond = SampleRate * 2;
 
-        public bool IsStarted { get; private set; }
-
         public static bool CheckDevice()
         {
             return true;
@@ -18,12 +16,6 @@ namespace Talnotro.AudioVideo
 
         public void Start(IntPtr windowHandle)
         {
-            IsStarted = true;
-        }
-
-        public void Stop()
-        {
-            IsStarted = false;
         }
     }
 }

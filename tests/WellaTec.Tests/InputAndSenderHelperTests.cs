@@ -104,6 +104,7 @@ namespace WellaTec.Tests
             Assert.Equal(new[] { 7, 7 }, sender.Requests);
 
             cancellation.Cancel();
+            Assert.Same(task, await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(5))));
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => task);
         }
     }

@@ -19,6 +19,7 @@ namespace Talnotro.Common
         private AudioVideoWriter writer;
         private WriteableBitmap bitmap;
         private AsyncQueue<DataPacket> packetQueue;
+        private DataPacket shapePacket;
         private bool isSyncRequested;
         private double syncTimeStamp;
 
@@ -81,6 +82,7 @@ namespace Talnotro.Common
             packetQueue = new AsyncQueue<DataPacket>();
             isSyncRequested = false;
             syncTimeStamp = 0;
+            shapePacket = null;
             var task = ProduceAsync(CancellationToken);
         }
 
@@ -112,7 +114,8 @@ namespace Talnotro.Common
             return packetQueue.DequeueAsync(cancellationToken);
         }
 
-        // Takes the sources' frames from startup on: previews them, and once started queues them to send.
+        // Takes the sources' frames from startup on: previews them, and once started queues them to send, first the
+        // last pointer shape from before the start (the source reports a shape only when it changes).
         private async Task ProduceAsync(CancellationToken cancellationToken)
         {
             try
@@ -135,12 +138,20 @@ namespace Talnotro.Common
 
                     if (IsStarted)
                     {
+                        if (shapePacket != null)
+                        {
+                            packetQueue.Enqueue(shapePacket);
+                            shapePacket = null;
+                        }
                         packetQueue.Enqueue(packet);
                         if (writer != null && packet.Type == DataType.AudioFrame)
                             await writer.WriteAudioFrameAsync(packet.TimeStamp.Value, packet.Data);
                         else if (writer != null && packet.Type == DataType.VideoFrame)
                             await writer.WriteVideoFrameAsync(packet.TimeStamp.Value, packet.Data);
                     }
+                    // Visible, position, then the shape: longer than 18 bytes.
+                    else if (packet.Type == DataType.MouseChange && packet.Data.Length > 18)
+                        shapePacket = packet;
                 }
             }
             catch (Exception ex)

@@ -76,13 +76,14 @@ namespace Talnotro.Common
             base.ChangeStatus(isSessionConnected && isProxyConnected ? Status.TransmissionStarted : status, reason);
         }
 
-        // While the session is up, the proxy's status shows: its failures with their reasons.
+        // While the session is up, the proxy's status shows: its failures with their reasons; an error on a
+        // connection that stays up keeps TransmissionStarted and only passes its reason on.
         private void OnProxyStatusChanged(object sender, StatusChangedEventArgs e)
         {
             isProxyConnected = e.Status == Status.Connected || (e.Status == Status.Error && isProxyConnected);
             if (isSessionConnected)
             {
-                var failed = e.Status == Status.Disconnected || e.Status == Status.Failed || e.Status == Status.Error;
+                var failed = e.Status == Status.Disconnected || e.Status == Status.Failed || (e.Status == Status.Error && !isProxyConnected);
                 base.ChangeStatus(failed ? e.Status : isProxyConnected ? Status.TransmissionStarted : Status.Connected, e.Reason);
             }
         }

@@ -33,8 +33,6 @@ namespace Talnotro.Common
 
         protected Guid TransmissionGuid { get; private set; }
 
-        protected int RoleId { get; private set; }
-
         protected int? Width { get; private set; }
 
         protected int? Height { get; private set; }
@@ -46,7 +44,6 @@ namespace Talnotro.Common
 
             isStarted = true;
             TransmissionGuid = transmissionGuid;
-            RoleId = roleId;
             Width = width;
             Height = height;
             receiver = new DataPacketReceiver();

@@ -450,6 +450,7 @@ this.model.ConferenceTransmissionStarted += new EventHandler(OnConferenceTransmi
  
 // In case previous view was not visible, display target view at once.
  if (this.previousViewType == DisplayMode.Undefined || 
+ this.previousViewType == DisplayMode.Conversation || 
  this.previousViewType == DisplayMode.Presentation)
  {
  OpenTargetView();

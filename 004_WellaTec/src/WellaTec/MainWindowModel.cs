@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using System.Xml;
@@ -29,6 +30,7 @@ namespace WellaTec
             this.model.ConferenceStarted += OnConferenceStarted;
             this.model.ConferenceEnded += OnConferenceEnded;
             Assistants = LoadAssistants();
+            SelectedAssistant = Assistants.FirstOrDefault();
         }
 
         // Full names of the assistants listed in WellaTec.exe.config.
@@ -40,7 +42,7 @@ namespace WellaTec
             set
             {
                 selectedAssistant = value;
-                model.AssistantName = value;
+                model.AssistantName = value ?? string.Empty;
                 OnPropertyChanges();
             }
         }

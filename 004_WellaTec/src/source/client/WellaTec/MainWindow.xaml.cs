@@ -20,7 +20,7 @@ namespace WellaTec
             viewModel.CloseEvent += new EventHandler(OnCloseEvent);
             viewModel.CloseChildWindows += new EventHandler(OnCloseChildWindows);
             viewModel.IncomingConference += new EventHandler<ConfirmationNeededEventArgs>(OnIncomingConference);
-            viewModel.StatusChanged += OnStatusChanged;
+            viewModel.StatusChanged += new EventHandler<Bribelia.Common.StatusChangedEventArgs>(OnStatusChanged);
         }
 
         private void OnStatusChanged(object sender, Bribelia.Common.StatusChangedEventArgs e)
