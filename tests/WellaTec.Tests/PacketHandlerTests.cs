@@ -129,5 +129,20 @@ namespace WellaTec.Tests
             pair[0].Close();
             pair[1].Close();
         }
+
+        class ConnectedReceiver : DataPacketReceiver
+        {
+            public ConnectedReceiver(PacketHandler connected) { handler = connected; }
+        }
+
+        [Fact]
+        public async Task ReceiverWithNoReceivePendingClosesAfterItsWait()
+        {
+            var pair = await ConnectedPair();
+            var closing = new ConnectedReceiver(pair[0]).CloseAsync();
+            Assert.Same(closing, await Task.WhenAny(closing, Task.Delay(10000)));
+            Assert.True(pair[0].IsClosed);
+            pair[1].Close();
+        }
     }
 }

@@ -121,6 +121,34 @@ namespace WellaTec.Tests
             Assert.Equal(new byte[] { 0x41, 0x9A, 0x3F, 0xAA, 0xBB }, units[15]); // frame number 1
         }
 
+        [Fact]
+        public void PpsIsWrittenAsIsAndAnIdrSliceKeepsItsType()
+        {
+            byte[] pps = { 0, 0, 0, 1, 0x68, 0xCE, 0x3C, 0x80 }, idr = { 0, 0, 0, 1, 0x65, 0x88, 0x1F, 0xAA };
+            byte[] video = Recorded(NewFolder(), async w =>
+            {
+                await w.WriteVideoFrameAsync(0, pps);
+                await w.WriteVideoFrameAsync(0, idr);
+            }, "_video.tmp");
+
+            Assert.Equal(pps.Concat(idr), video);
+        }
+
+        [Fact]
+        public async Task FailedConversionKeepsTheRecording()
+        {
+            string folder = NewFolder();
+            var writer = new AudioVideoWriter();
+            writer.Start(folder, 10);
+            await writer.WriteAudioFrameAsync(0, new byte[22050]);
+            await writer.WriteVideoFrameAsync(0.05, new byte[] { 0, 0, 0, 1, 0x41 }); // an empty frame and no SPS: FFmpeg fails
+            writer.Stop();
+            await writer.ConvertToMp4Async();
+
+            Assert.Equal(2, Directory.GetFiles(folder, "*.tmp").Length);
+            Directory.Delete(folder, true);
+        }
+
         sealed class FakeClockTimer : IdleTimer
         {
             int now;

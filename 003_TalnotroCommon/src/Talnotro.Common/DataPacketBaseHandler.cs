@@ -59,6 +59,8 @@ namespace Talnotro.Common
                 {
                     handler.Close();
                     handler = null;
+                    // closed: nothing pending is left to set the condition
+                    readyCondition.State = true;
                     await task;
                 }
             }

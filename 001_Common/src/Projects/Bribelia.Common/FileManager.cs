@@ -399,6 +399,7 @@ namespace Bribelia.Common
             file.Version = command.Version;
             file.Extension = command.Extension;
             file.Size = command.Size;
+            this.knownVersions.Add(command.Version);
           }
 
           if (command.Position != download.Length)

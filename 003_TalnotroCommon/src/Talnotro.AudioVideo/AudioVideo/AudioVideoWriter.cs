@@ -106,9 +106,14 @@ namespace Talnotro.Common
             process.Exited += (sender, e) => tcs.TrySetResult(true);
             process.Start();
             await tcs.Task;
+            // временные файлы удаляем, только если конвертация прошла успешно
+            bool isConverted = process.ExitCode == 0;
             process.Close();
-            File.Delete(this.path + "_audio.tmp");
-            File.Delete(this.path + "_video.tmp");
+            if (isConverted)
+            {
+                File.Delete(this.path + "_audio.tmp");
+                File.Delete(this.path + "_video.tmp");
+            }
         }
 
         /// <summary>
@@ -177,19 +182,19 @@ namespace Talnotro.Common
                 return;
             }
             // записываем видео-кадр в поток
-            if (frame[4] == 103)
+            if (frame[4] == 103 || frame[4] == 104)
             {
-                // SPS записываем "как есть"
+                // SPS и PPS записываем "как есть"
                 await this.videoStream.WriteAsync(frame, 0, frame.Length);
                 // дл¤ следующего видео-кадра (FX или IDR) в frame_num пишем 0
                 this.videoFrameNumber = 0;
             }
             else
             {
-                // FX или IDR пишем с заголовком, содержащем номер текущего кадра frame_number
+                // FX или IDR пишем с заголовком (тип NALU сохраняем), содержащем номер текущего кадра frame_number
                 byte[] frameHeader = new byte[7];
                 frameHeader[3] = 1;
-                frameHeader[4] = 65;
+                frameHeader[4] = frame[4];
                 frameHeader[5] = (byte)((frame[5] & (255 - 1)) | ((this.videoFrameNumber & 8) >> 3));
                 frameHeader[6] = (byte)((frame[6] & 31) | ((this.videoFrameNumber & 7) << 5));
                 await this.videoStream.WriteAsync(frameHeader, 0, frameHeader.Length);

@@ -92,6 +92,8 @@ namespace Talnotro.Common
         private void OnTransmissionFinished(object sender, EventArgs e)
         {
             isEnabled = false;
+            // восстанавливаем громкость приемника
+            receiver.SoundVolume = 100;
         }
 
         /// <summary>

@@ -357,6 +357,12 @@ namespace Talnotro.Common
             {
                 if (await handler.LoginAsync(deviceId))
                 {
+                    // shut down while connecting: no session starts
+                    if (!activeCondition.State)
+                    {
+                        handler.Close();
+                        return false;
+                    }
                     this.handler = handler;
                     ChangeStatus(Status.Connected);
                     return true;

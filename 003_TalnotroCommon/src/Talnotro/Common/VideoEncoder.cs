@@ -41,6 +41,8 @@ namespace Talnotro.Common {
     private IVideoParameters parameters;
     private VideoEncoderParameters encoderParameters;
     private Process process;
+    private byte[] buffer = new byte[32768];
+    private Task<int> readTask;
 
     public void Start(IVideoParameters parameters,
                       VideoEncoderParameters encoderParameters) {
@@ -56,6 +58,7 @@ namespace Talnotro.Common {
       info.StandardOutputEncoding = Encoding.Default;
       info.CreateNoWindow = true;
       process = Process.Start(info);
+      readTask = null;
     }
 
     public void Stop() {
@@ -73,10 +76,20 @@ namespace Talnotro.Common {
       await process.StandardInput.BaseStream.FlushAsync();
 
       var outputStream = new MemoryStream();
-      var buffer = new byte[32768];
       while (true) {
-        var length = await process.StandardOutput.BaseStream.ReadAsync(
-          buffer, 0, buffer.Length);
+        if (readTask == null) {
+          readTask = process.StandardOutput.BaseStream.ReadAsync(
+            buffer, 0, buffer.Length);
+        }
+        // Odczyt, który przez czas jednej ramki nie dostał danych (wyjście
+        // ramki jest wielokrotnością 32768 bajtów albo jeszcze go nie ma),
+        // czeka dalej i oddaje dane w następnym wywołaniu.
+        if (await Task.WhenAny(readTask,
+              Task.Delay(TimeSpan.FromSeconds(1.0 / Fps))) != readTask) {
+          break;
+        }
+        var length = await readTask;
+        readTask = null;
         await outputStream.WriteAsync(buffer, 0, length);
 
         // W trybie tunelowania (-tune zerolatency) sterownik wypluwa dane
