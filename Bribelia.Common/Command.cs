@@ -35,8 +35,8 @@ namespace Bribelia.Common
 		{
 			if (method == HttpMethod.Get)
 			{
-				string q = url + BuildQueryString();
-                HttpRequestMessage request = new HttpRequestMessage(method, q);
+				string requestUrl = url + BuildQueryString();
+                HttpRequestMessage request = new HttpRequestMessage(method, requestUrl);
 				try
 				{
 					SetupRequestHeaders(request.Headers);

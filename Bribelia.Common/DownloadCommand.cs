@@ -46,8 +46,8 @@ namespace Bribelia.Common
 		public override async Task ExecuteAsync(HttpClient httpClient, CancellationToken cancellationToken)
 		{
 			await base.ExecuteAsync(httpClient, cancellationToken);
-			MediaTypeHeaderValue apkContentType = response.Content.Headers.ContentType;
-			if (apkContentType == null || apkContentType.MediaType != "application/octet-stream")
+			MediaTypeHeaderValue contentType = response.Content.Headers.ContentType;
+			if (contentType == null || contentType.MediaType != "application/octet-stream")
 			{
 				throw new HttpRequestException("Response has invalid content type.");
 			}

@@ -252,7 +252,7 @@ namespace Bribelia.Common
     {
       await Task.Delay(TimeSpan.FromMilliseconds(200.0), CancellationToken.None);
 
-      string TempPath = BaseApplication.GetDataPath("download.tmp", createDirectory: true);
+      string tempPath = BaseApplication.GetDataPath("download.tmp", createDirectory: true);
 
       while (true)
       {
@@ -260,29 +260,29 @@ namespace Bribelia.Common
         {
           FileInfo file = await this.pendingFiles.DequeueAsync(cancellationToken);
 
-          string BasePath = GetBasePathForVersion(file.Version, createDirectory: true);
+          string basePath = GetBasePathForVersion(file.Version, createDirectory: true);
 
           if ((this.downloadMode == DownloadMode.ThumbnailsOnly || this.downloadMode == DownloadMode.ThumbnailsAndFiles) && file.HasThumbnail)
           {
-            string ThumbnailPath = BasePath + "-thumb.jpg";
+            string thumbnailPath = basePath + "-thumb.jpg";
 
-            if (File.Exists(ThumbnailPath))
+            if (File.Exists(thumbnailPath))
             {
               this.existingThumbnails[file.Id] = file.Version;
             }
             else
             {
-              if (File.Exists(TempPath))
-                File.Delete(TempPath);
+              if (File.Exists(tempPath))
+                File.Delete(tempPath);
 
-              await DownloadThumbnailAsync(file, TempPath, cancellationToken);
+              await DownloadThumbnailAsync(file, tempPath, cancellationToken);
 
-              File.Move(TempPath, ThumbnailPath);
+              File.Move(tempPath, thumbnailPath);
 
               this.existingThumbnails[file.Id] = file.Version;
-              Log.Write(Severity.Information, "Thumbnail downloaded: {0}", ThumbnailPath);
+              Log.Write(Severity.Information, "Thumbnail downloaded: {0}", thumbnailPath);
 
-              OnThumbnailDownloaded(file.Id, ThumbnailPath);
+              OnThumbnailDownloaded(file.Id, thumbnailPath);
             }
           }
 
@@ -291,54 +291,54 @@ namespace Bribelia.Common
             if (!IsValidExtension(file.Extension))
               throw new InvalidDataException("Invalid file extension: " + file.Extension);
 
-            string FilePath = BasePath + "." + file.Extension;
+            string filePath = basePath + "." + file.Extension;
 
-            if (File.Exists(FilePath))
+            if (File.Exists(filePath))
             {
               this.existingFiles[file.Id] = file.Version;
               continue;
             }
             else
             {
-              if (File.Exists(TempPath))
-                File.Delete(TempPath);
+              if (File.Exists(tempPath))
+                File.Delete(tempPath);
 
-              string PartialPath = BasePath + "-part." + file.Extension;
+              string partialPath = basePath + "-part." + file.Extension;
 
-              if (File.Exists(PartialPath))
-                File.Move(PartialPath, TempPath);
+              if (File.Exists(partialPath))
+                File.Move(partialPath, tempPath);
 
-              DownloadInfo DownloadInfo = new DownloadInfo();
+              DownloadInfo downloadInfo = new DownloadInfo();
 
-              Task DownloadTask = DownloadFileAsync(file, TempPath, DownloadInfo, cancellationToken);
+              Task downloadTask = DownloadFileAsync(file, tempPath, downloadInfo, cancellationToken);
 
-              await Task.WhenAny(DownloadTask);
+              await Task.WhenAny(downloadTask);
 
-              BasePath = GetBasePathForVersion(file.Version, createDirectory: true);
+              basePath = GetBasePathForVersion(file.Version, createDirectory: true);
 
-              if (DownloadInfo.Length == file.Size)
+              if (downloadInfo.Length == file.Size)
               {
-                FilePath = BasePath + "." + file.Extension;
-                File.Move(TempPath, FilePath);
+                filePath = basePath + "." + file.Extension;
+                File.Move(tempPath, filePath);
 
                 this.existingFiles[file.Id] = file.Version;
-                Log.Write(Severity.Information, "File downloaded: {0}", FilePath);
+                Log.Write(Severity.Information, "File downloaded: {0}", filePath);
 
-                OnFileDownloaded(file.Id, FilePath);
+                OnFileDownloaded(file.Id, filePath);
               }
-              else if (DownloadInfo.Length > 0)
+              else if (downloadInfo.Length > 0)
               {
-                PartialPath = BasePath + "-part." + file.Extension;
-                File.Move(TempPath, PartialPath);
+                partialPath = basePath + "-part." + file.Extension;
+                File.Move(tempPath, partialPath);
 
-                Log.Write(Severity.Information, "File partially downloaded: {0}", PartialPath);
+                Log.Write(Severity.Information, "File partially downloaded: {0}", partialPath);
               }
               else
               {
-                File.Delete(TempPath);
+                File.Delete(tempPath);
               }
 
-              await DownloadTask;
+              await downloadTask;
             }
           }          
         }

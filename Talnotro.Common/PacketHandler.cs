@@ -371,10 +371,10 @@ namespace Talnotro.Common {
             }
 
             if(headers.ControlCommand.Value == ControlCommand.SetEchoCancellation) {
-              writer.Write((int) headers.EchoCancellationParameters.ReceiverThreshold);
-              writer.Write((int) headers.EchoCancellationParameters.MuteVolume);
-              writer.Write((int) headers.EchoCancellationParameters.MuteDelay);
-              writer.Write((int) headers.EchoCancellationParameters.UnmuteDelay);
+              writer.Write(headers.EchoCancellationParameters.ReceiverThreshold);
+              writer.Write(headers.EchoCancellationParameters.MuteVolume);
+              writer.Write(headers.EchoCancellationParameters.MuteDelay);
+              writer.Write(headers.EchoCancellationParameters.UnmuteDelay);
             }
           }
           break;
@@ -540,10 +540,10 @@ namespace Talnotro.Common {
 
             if(headers.ControlCommand.Value == ControlCommand.SetEchoCancellation) {
               headers.EchoCancellationParameters = new EchoCancellationParameters();
-              headers.EchoCancellationParameters.ReceiverThreshold = (int) reader.ReadInt32();
-              headers.EchoCancellationParameters.MuteVolume = (int) reader.ReadInt32();
-              headers.EchoCancellationParameters.MuteDelay = (int) reader.ReadInt32();
-              headers.EchoCancellationParameters.UnmuteDelay = (int) reader.ReadInt32();
+              headers.EchoCancellationParameters.ReceiverThreshold = reader.ReadInt32();
+              headers.EchoCancellationParameters.MuteVolume = reader.ReadInt32();
+              headers.EchoCancellationParameters.MuteDelay = reader.ReadInt32();
+              headers.EchoCancellationParameters.UnmuteDelay = reader.ReadInt32();
             }
           }
           break;

@@ -79,16 +79,16 @@ namespace Talnotro.Common
 
                 packet.Synchronize = false;
 
-                var pitch2 = Width * 4;
-                packet.Data = new byte[Height * pitch2];
-                if (pitch == pitch2)
+                var packetPitch = Width * 4;
+                packet.Data = new byte[Height * packetPitch];
+                if (pitch == packetPitch)
                 {
                     Marshal.Copy(buffer, packet.Data, 0, length);
                 }
                 else
                 {
                     for (int i = 0; i < Height; i++)
-                        Marshal.Copy(buffer + i * pitch, packet.Data, i * pitch2, pitch2);
+                        Marshal.Copy(buffer + i * pitch, packet.Data, i * packetPitch, packetPitch);
                 }
 
                 frameQueue.Enqueue(packet);
