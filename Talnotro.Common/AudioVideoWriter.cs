@@ -6,20 +6,20 @@ using System.Diagnostics;
 namespace Talnotro.Common
 {
     /// <summary>
-    ///  ласс дл¤ записи телефонных звонков и видеоконференций в файл в формате MP4
+    /// Класс для записи телефонных звонков и видеоконференций в файл в формате MP4
     /// </summary>
     public class AudioVideoWriter
     {
         /// <summary>
-        /// ѕуть и основное им¤ файла
+        /// Путь и основное имя файла
         /// </summary>
         private string path;
         /// <summary>
-        /// ѕоток дл¤ записи звука
+        /// Поток для записи звука
         /// </summary>
         private FileStream audioStream;
         /// <summary>
-        /// ѕоток дл¤ записи видео
+        /// Поток для записи видео
         /// </summary>
         private FileStream videoStream;
         /// <summary>
@@ -27,32 +27,32 @@ namespace Talnotro.Common
         /// </summary>
         private double videoFrameDuration;
         /// <summary>
-        /// ¬рем¤ в секундах, записанное в аудио-поток.
-        /// Ёто сумма длительностей всех записанных аудио-блоков (сэмплов).
+        /// Время в секундах, записанное в аудио-поток.
+        /// Это сумма длительностей всех записанных аудио-блоков (сэмплов).
         /// </summary>
         private double audioTime;
         /// <summary>
-        /// ¬рем¤ в секундах, записанное в видео-поток.
-        /// Ёто сумма длительностей всех записанных видео-кадров.
+        /// Время в секундах, записанное в видео-поток.
+        /// Это сумма длительностей всех записанных видео-кадров.
         /// </summary>
         private double videoTime;
         /// <summary>
-        /// Ќомер кадра
+        /// Номер кадра
         /// </summary>
         private int videoFrameNumber;
 
         /// <summary>
-        /// Ќачать запись
+        /// Начать запись
         /// </summary>
-        /// <param name="path">ѕуть к директории записи</param>
-        /// <param name="fps">„исло кадров в секунду</param>
+        /// <param name="path">Путь к директории записи</param>
+        /// <param name="fps">Число кадров в секунду</param>
         public void Start(string path, double fps)
         {
-            // создаЄм директорию
+            // создаём директорию
             Directory.CreateDirectory(path);
-            // определ¤ем им¤ файла
+            // определяем имя файла
             this.path = Path.Combine(path, DateTime.Now.ToString("yyyyMMdd_HHmmss"));
-            // создаЄм потоки дл¤ записи звука и видео
+            // создаём потоки для записи звука и видео
             this.audioStream = File.Create(this.path + "_audio.tmp");
             this.videoStream = File.Create(this.path + "_video.tmp");
             // высчитываем длительность одного кадра
@@ -60,7 +60,7 @@ namespace Talnotro.Common
         }
 
         /// <summary>
-        /// «акончить запись
+        /// Закончить запись
         /// </summary>
         public void Stop()
         {
@@ -78,13 +78,13 @@ namespace Talnotro.Common
         }
 
         /// <summary>
-        /// —трого говор¤, FFmpeg сам определ¤ет тип входного потока,
+        /// Строго говоря, FFmpeg сам определяет тип входного потока,
         /// поэтому параметры -f alaw, -f h264 можно опустить,
         /// но лучше это сделать, чтобы ограничить возможность аномалий.
         /// -ac 1 означает один звуковой канал (моно).
-        /// -ar 22050 Ч частота оцифровки звука.
+        /// -ar 22050 — частота оцифровки звука.
         /// -c:v copy означает перекодирование видео без потерь, т.е. "как есть".
-        /// -c:a aac означает перекодирование звука в AAC, которое выполн¤ет FFmpeg.
+        /// -c:a aac означает перекодирование звука в AAC, которое выполняет FFmpeg.
         /// </summary>
         public async Task ConvertToMp4Async()
         {
@@ -117,18 +117,18 @@ namespace Talnotro.Common
         }
 
         /// <summary>
-        /// «аписать аудио-фрейм в поток
+        /// Записать аудио-фрейм в поток
         /// </summary>
         public async Task WriteAudioFrameAsync(double sampleTime, byte[] frame)
         {
             // если поток отстаёт (т.е. ранее записанное время audioTime меньше
-            // времени сэмпла sampleTime), то заполн¤ем его
+            // времени сэмпла sampleTime), то заполняем его
             if (sampleTime > this.audioTime + 0.01)
             {
                 // количество байт, которое необходимо дописать в выходной поток
-                // дл¤ синхронизации врем¤ аудио-потока с временем начала записи
+                // для синхронизации время аудио-потока с временем начала записи
                 long silenceLength = (long)((sampleTime - this.audioTime) * 22050);
-                // заполн¤ем выходной поток кодом тишины блоками не длиннее одной секунды
+                // заполняем выходной поток кодом тишины блоками не длиннее одной секунды
                 var silenceFrame = new byte[(int)Math.Min(silenceLength, 22050L)];
                 for (int i = 0; i < silenceFrame.Length; i++)
                 {
@@ -141,7 +141,7 @@ namespace Talnotro.Common
                     await this.audioStream.WriteAsync(silenceFrame, 0, count);
                     remaining -= count;
                 }
-                // увеличиваем врем¤ записи на длительность сгенерированного пам¤ти блока
+                // увеличиваем время записи на длительность сгенерированного памяти блока
                 this.audioTime += silenceLength / 22050.0;
             }
             // записываем блок в поток
@@ -151,11 +151,11 @@ namespace Talnotro.Common
         }
 
         /// <summary>
-        /// «аписать видео-фрейм в поток
+        /// Записать видео-фрейм в поток
         /// </summary>
         public async Task WriteVideoFrameAsync(double sampleTime, byte[] frame)
         {
-            // увеличиваем врем¤ записи до достижени¤ времени записи времени текущего сообщени¤
+            // увеличиваем время записи до достижения времени записи времени текущего сообщения
             while (sampleTime > this.videoTime)
             {
                 // записываем пустой h264 NALU-пакет 4+8=12 байт
@@ -172,7 +172,7 @@ namespace Talnotro.Common
                 silenceFrame[10] = 8;
                 silenceFrame[11] = 192;
                 await this.videoStream.WriteAsync(silenceFrame, 0, silenceFrame.Length);
-                // обновл¤ем данные о видео-потоке
+                // обновляем данные о видео-потоке
                 this.videoTime += this.videoFrameDuration;
                 this.videoFrameNumber++;
             }
@@ -186,7 +186,7 @@ namespace Talnotro.Common
             {
                 // SPS и PPS записываем "как есть"
                 await this.videoStream.WriteAsync(frame, 0, frame.Length);
-                // дл¤ следующего видео-кадра (FX или IDR) в frame_num пишем 0
+                // для следующего видео-кадра (FX или IDR) в frame_num пишем 0
                 this.videoFrameNumber = 0;
             }
             else

@@ -81,8 +81,8 @@ namespace Talnotro.Common
             {
                 var frame = new DataPacket();
                 frame.Type = DataType.VideoFrame;
-                // ¬рем¤ в секундах записываем первым словом в кадре.
-                // ≈сли таймер не запущен, то запускаем его.
+                // Время в секундах записываем первым словом в кадре.
+                // Если таймер не запущен, то запускаем его.
                 if (frameTimer.IsRunning)
                 {
                     frame.TimeStamp = 0.001 * frameTimer.ElapsedMilliseconds;
@@ -92,9 +92,9 @@ namespace Talnotro.Common
                     frameTimer.Start();
                     frame.TimeStamp = 0.0;
                 }
-                // ключевой кадр не €вл¤етс¤
+                // ключевой кадр не является
                 frame.Synchronize = false;
-                // копируем кадр из буфера пам¤ти
+                // копируем кадр из буфера памяти
                 frame.Data = new byte[length];
                 Marshal.Copy(buffer, frame.Data, 0, length);
                 // записываем кадр в очередь
